@@ -109,6 +109,7 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
 		/// </summary>
 		public void RemoveAll()
 		{
+			catchupInfoTable.Clear();
 		}
 		
 		/// <summary>

@@ -112,6 +112,7 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
             }
 
             this.cacheFolder = cacheFolder;
+            this.gId = args.GroupID;
             this.maxRegisterCount = settings.RegisterDocumentMaxCount;
 
             cacheManager = new CacheManager(this.cacheFolder);
