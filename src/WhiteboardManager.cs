@@ -718,7 +718,7 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
                         return;
                     }
 
-                    using (FileStream imgStream = new FileStream(tmpPath, FileMode.OpenOrCreate))
+                    using (FileStream imgStream = new FileStream(tmpPath, FileMode.Create))
                     {
                         byte[] total = reader.ReadBytes((int)info.Size);
                         imgStream.Write(total, 0, (int)info.Size);
@@ -863,7 +863,10 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
         /// <param name="data">受信データ</param>
         private void OnRequestReleaseLock(byte[] data)
         {
-            Unlock();
+            if (this.lockUserInfo != null)
+            {
+                Unlock();
+            }
         }
 
         /// <summary>
