@@ -104,8 +104,7 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
             : base(args.LogFilePath + "WhiteboardManager")
         {
             // 初期化
-            WhiteboardManagerSettings settings = new WhiteboardManagerSettings();
-            string cacheFolder = settings.RegisterCacheFolder;
+            string cacheFolder = this.settings.RegisterCacheFolder;
             if (!Path.IsPathRooted(cacheFolder))
             {
                 cacheFolder = Path.Combine(Application.LocalUserAppDataPath, cacheFolder);
@@ -113,7 +112,7 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
 
             this.cacheFolder = cacheFolder;
             this.gId = args.GroupID;
-            this.maxRegisterCount = settings.RegisterDocumentMaxCount;
+            this.maxRegisterCount = this.settings.RegisterDocumentMaxCount;
 
             cacheManager = new CacheManager(this.cacheFolder);
             cacheManager.Initialize();
