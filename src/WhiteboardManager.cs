@@ -617,12 +617,12 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
             if (wbInfo.TotalPageNum == this.settings.AddPageMaxCount)
             {
                 this.logger.Warning("No more pages can be added.");
-                using (WhiteboardMessage tmp = new WhiteboardMessage())
+                using (WhiteboardMessage tmpMessage = new WhiteboardMessage())
                 {
                     // 失敗したので、代わりにエラー通知
                     errInfo.Error = WhiteboardError.ADDPAGE_OVERFLOW;
-                    tmp.Add(errInfo.Serialize());
-                    base.Send(new string[] { userInfo.Id }, null, (int)WhiteboardMessageType.NOTIFY_ERROR, tmp.SendData);
+                    tmpMessage.Add(errInfo.Serialize());
+                    base.Send(new string[] { userInfo.Id }, null, (int)WhiteboardMessageType.NOTIFY_ERROR, tmpMessage.SendData);
                 }
                 return;
             }
@@ -669,22 +669,22 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
             DrawInfo catchupData = this.catchupManager.GetCatchupData(pageInfo);
 
             // データ送信
-            using (WhiteboardMessage m = new WhiteboardMessage())
+            using (WhiteboardMessage tmpMessage = new WhiteboardMessage())
             {
-                m.Add(pageInfo.Serialize());
-                m.Add((int)cacheFile.Length);
-                m.AddFile(cache.DocumentImagePath);
-                m.Add(catchupData.Serialize());
-                base.Send(null, new string[] { base.ServerID }, (int)WhiteboardMessageType.HANDOUT_PAGEDATA, m.SendData);
+                tmpMessage.Add(pageInfo.Serialize());
+                tmpMessage.Add((int)cacheFile.Length);
+                tmpMessage.AddFile(cache.DocumentImagePath);
+                tmpMessage.Add(catchupData.Serialize());
+                base.Send(null, new string[] { base.ServerID }, (int)WhiteboardMessageType.HANDOUT_PAGEDATA, tmpMessage.SendData);
             }
 
             // 現在の共有ページをこれにする
             currentPageInfo = pageInfo;
 
-            using (WhiteboardMessage tmpM = new WhiteboardMessage())
+            using (WhiteboardMessage tmpMessage = new WhiteboardMessage())
             {
-                tmpM.Add(pageInfo.Serialize());
-                base.Send(null, new string[] { base.ServerID }, (int)WhiteboardMessageType.NOTIFY_CHANGE_PAGE, tmpM.SendData);
+                tmpMessage.Add(pageInfo.Serialize());
+                base.Send(null, new string[] { base.ServerID }, (int)WhiteboardMessageType.NOTIFY_CHANGE_PAGE, tmpMessage.SendData);
             }
         }
         #endregion
