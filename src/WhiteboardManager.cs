@@ -37,7 +37,7 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
         /// <summary>
         /// 描画情報ファイル名
         /// </summary>
-        private static string WHITEBOARD_TMP_DRAW_FILE = "share_tmp_xml";
+        private static string WHITEBOARD_TMP_DRAW_FILE = "share_tmp.xml";
 
         /// <summary>
         /// WhiteboardManager設定値
