@@ -54,7 +54,7 @@ namespace CALTETIX.Softphone.DataMeeting.Whiteboard
 				catchupInfoTable[ key ] = catchupInfo;
 			}
 			
-			// Images only accumulate here; no method shown removes them, so a page's image list
+			// Images only accumulate here, and only RemoveAll drops them, so a page's image list
 			// grows with every Add that carries images.
 			if( drawInfo.ImageInfos.Count > 0){
 				catchupInfo.ImageList.AddRange(drawInfo.ImageInfos);

@@ -10,7 +10,7 @@ using static CALTETIX.Softphone.DataMeeting.Tests.Meeting;
 namespace CALTETIX.Softphone.DataMeeting.Tests
 {
     /// <summary>
-    /// 会議クライアントとして WhiteboardManager の各ジョブを確かめる
+    /// 会議クライアントとして WhiteboardManager の各機能を確かめる
     /// </summary>
     public class WhiteboardManagerTests
     {
